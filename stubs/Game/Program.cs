@@ -5,6 +5,7 @@
 //   text KEY ENGLISH    a PKLocalization's GetLocalizedText (KEY: propertyName, csvPath|csvLineIDX or -)
 //   label KEY ENGLISH   the same PKLocalization on a LocalizedLabel, then SetText(ENGLISH)
 //   show TEXT           a TextMeshPro label's text set to TEXT
+//   scene NAME          NAME loaded in single mode; prints each active overlay canvas and its image's size
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +14,8 @@ using System.Reflection;
 using BepInEx;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 public static class Program
@@ -65,6 +68,13 @@ public static class Program
             case "show":
                 Shown.text = rest;
                 return Shown.text;
+            case "scene" when rest.Length > 0:
+                SceneManager.LoadScene(rest);
+                var overlays = Object.FindObjectsOfType<Canvas>()
+                    .Where(c => c.renderMode == RenderMode.ScreenSpaceOverlay)
+                    .Select(c => (c.name, c.GetComponentInChildren<RawImage>()?.texture))
+                    .Select(o => $"overlay {o.name} {o.texture?.width}x{o.texture?.height}").ToList();
+                return overlays.Count > 0 ? string.Join(Environment.NewLine, overlays) : "no overlay";
             default:
                 return "unknown command: " + line;
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using DorneTor;
+using TMPro;
 using Xunit;
 
 // The plugin's tables, counters and patches are process-wide: the tests take turns.
@@ -32,6 +33,23 @@ public class PluginTests
 
     [Fact]
     public void ShownTextIsTranslatedByItsEnglish() => Assert.Equal("설정", Game.Run("show Settings"));
+
+    [Fact]
+    public void FallbackFontIsRegisteredOnceAfterTheEngineStarts()
+    {
+        Game.Run("text menu.play Play");
+        Game.Run("show Settings");
+        Assert.Equal(new[] { "Korean Fallback SDF" }, TMP_Settings.fallbackFontAssets.Select(f => f.name));
+    }
+
+    [Fact]
+    public void CreditOverlayShowsOnlyWhileTheMainMenuIsLoaded()
+    {
+        Game.Run("show Settings");
+        Assert.Equal("overlay HangulPatchCredit 640x360", Game.Run("scene MainMenu"));
+        Assert.Equal("no overlay", Game.Run("scene Park"));
+        Assert.Equal("overlay HangulPatchCredit 640x360", Game.Run("scene MainMenu"));
+    }
 
     [Fact]
     public void ChangedEnglishIsLeftAloneAndCountedStale()
