@@ -30,7 +30,7 @@ namespace TMPro
         public static List<TMP_FontAsset> fallbackFontAssets { get; set; }
     }
 
-    public enum AtlasPopulationMode { Static, Dynamic }
+    public enum AtlasPopulationMode { Static }
 
     public class TMP_FontAsset : Object
     {

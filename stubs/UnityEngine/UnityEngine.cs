@@ -82,12 +82,12 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> Children = new List<Transform>();
-        public Transform parent { get; private set; }
+        private Transform _parent;
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            this.parent?.Children.Remove(this);
-            this.parent = parent;
+            _parent?.Children.Remove(this);
+            _parent = parent;
             parent?.Children.Add(this);
         }
     }
@@ -196,7 +196,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {

@@ -8,64 +8,57 @@ using Xunit;
 // The plugin's tables, counters and patches are process-wide: the tests take turns.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The plugin as the game stand-in loads it, once, from this folder where its data files sit.
-internal static class Game
+public class PluginTests
 {
-    internal static readonly StringWriter Log = new StringWriter();
-
-    static Game()
+    // The plugin as the game stand-in loads it, once, from this folder where its data files sit.
+    // Its log is read in StartTests.
+    static PluginTests()
     {
-        Console.SetError(Log);
+        Console.SetError(TextWriter.Null);
         Program.LoadPlugins(AppContext.BaseDirectory);
         Program.StartEngine();
     }
 
-    internal static string Run(string command) => Program.Run(command);
-}
-
-public class PluginTests
-{
     [Fact]
-    public void LookupReturnsTheKoreanOfAKnownKey() => Assert.Equal("게임 시작", Game.Run("text menu.play Play"));
+    public void LookupReturnsTheKoreanOfAKnownKey() => Assert.Equal("게임 시작", Program.Run("text menu.play Play"));
 
     [Fact]
-    public void WidgetSetTextShowsTheKoreanOfItsKey() => Assert.Equal("종료", Game.Run("label menu.quit Quit"));
+    public void WidgetSetTextShowsTheKoreanOfItsKey() => Assert.Equal("종료", Program.Run("label menu.quit Quit"));
 
     [Fact]
-    public void ShownTextIsTranslatedByItsEnglish() => Assert.Equal("설정", Game.Run("show Settings"));
+    public void ShownTextIsTranslatedByItsEnglish() => Assert.Equal("설정", Program.Run("show Settings"));
 
     [Fact]
     public void FallbackFontIsRegisteredOnceAfterTheEngineStarts()
     {
-        Game.Run("text menu.play Play");
-        Game.Run("show Settings");
+        Program.Run("text menu.play Play");
+        Program.Run("label menu.quit Quit");
         Assert.Equal(new[] { "Korean Fallback SDF" }, TMP_Settings.fallbackFontAssets.Select(f => f.name));
     }
 
     [Fact]
     public void CreditOverlayShowsOnlyWhileTheMainMenuIsLoaded()
     {
-        Game.Run("show Settings");
-        Assert.Equal("overlay HangulPatchCredit 640x360", Game.Run("scene MainMenu"));
-        Assert.Equal("no overlay", Game.Run("scene Park"));
-        Assert.Equal("overlay HangulPatchCredit 640x360", Game.Run("scene MainMenu"));
+        Assert.Equal("overlay HangulPatchCredit 640x360", Program.Run("scene MainMenu"));
+        Assert.Equal("no overlay", Program.Run("scene Park"));
+        Assert.Equal("overlay HangulPatchCredit 640x360", Program.Run("scene MainMenu"));
     }
 
     [Fact]
     public void ChangedEnglishIsLeftAloneAndCountedStale()
     {
         int stale = HangulPatchPlugin.Stale;
-        Assert.Equal("Guests", Game.Run("text park.visitors Guests"));
+        Assert.Equal("Guests", Program.Run("text park.visitors Guests"));
         Assert.Equal(stale + 1, HangulPatchPlugin.Stale);
     }
 
     [Fact]
     public void UnknownKeysFallBackToTheSourceIndexElseAreWrittenAsMissing()
     {
-        Assert.Equal("방문객", Game.Run("text unknown.key Visitors"));
+        Assert.Equal("방문객", Program.Run("text unknown.key Visitors"));
         // Two entries translate "Open" differently, so it is left out of the source index.
-        Assert.Equal("Open", Game.Run("text other.key Open"));
-        Assert.Equal("이미 한글", Game.Run("text korean.key 이미 한글"));
+        Assert.Equal("Open", Program.Run("text other.key Open"));
+        Assert.Equal("이미 한글", Program.Run("text korean.key 이미 한글"));
         string[] missing = File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "missing-keys.txt"));
         Assert.Contains("other.key\tOpen", missing);
         Assert.DoesNotContain(missing, l => l.StartsWith("unknown.key") || l.StartsWith("korean.key"));
@@ -74,7 +67,6 @@ public class PluginTests
     [Fact]
     public void KeysArePropertyNameThenCsvLineThenEnglish()
     {
-        Game.Run("text menu.play Play");
         var loc = new PKLocalization { propertyName = "p", csvPath = "menu.csv", csvLineIDX = 3, referenceEngDef = "Ref" };
         Assert.Equal("p", Reflect.KeyOf(loc, "Shown"));
         loc.propertyName = "";
@@ -83,14 +75,13 @@ public class PluginTests
         Assert.Equal("en:Ref", Reflect.KeyOf(loc, "Shown"));
         loc.referenceEngDef = null;
         Assert.Equal("en:Shown", Reflect.KeyOf(loc, "Shown"));
-        Assert.Equal("불러오기", Game.Run("text menu.csv|3 Load Game"));
-        Assert.Equal("게임 저장", Game.Run("text - Save Game"));
+        Assert.Equal("불러오기", Program.Run("text menu.csv|3 Load Game"));
+        Assert.Equal("게임 저장", Program.Run("text - Save Game"));
     }
 
     [Fact]
     public void LookupFindsTheLocalizationOnAnAssetOrItsArguments()
     {
-        Game.Run("text menu.play Play");
         var asset = new PKLocalizationAsset { Localization = new PKLocalization { propertyName = "menu.play", referenceEngDef = "Play" } };
         Assert.Equal("게임 시작", asset.GetLocalizedText());
         // An asset among the arguments wins over the PKLocalization instance.
@@ -102,7 +93,6 @@ public class PluginTests
     [Fact]
     public void LookupWithoutLocalizationTranslatesOnlyByTheSourceIndex()
     {
-        Game.Run("text menu.play Play");
         int noLoc = LookupPatch.NoLoc;
         string visitors = "Visitors", open = "Open";
         LookupPatch.Postfix(null, new object[0], ref visitors);
@@ -119,7 +109,7 @@ public class PluginTests
     [InlineData("was born", "was born")]
     [InlineData("<b>Unknown</b>", "<b>Unknown</b>")]
     public void DisplayMatchesIgnoringCaseThenTemplatesThenWithoutRichText(string shown, string expected) =>
-        Assert.Equal(expected, Game.Run("show " + shown));
+        Assert.Equal(expected, Program.Run("show " + shown));
 }
 
 public class MiniJsonTests
