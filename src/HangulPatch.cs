@@ -112,8 +112,9 @@ namespace DorneTor
             {
                 // Only types that declare or expose a field named Localization are recorded. The
                 // field must also be of PKLocalization or a subtype, so an unrelated field with
-                // the same name is ignored.
-                if (t.IsAbstract || t.ContainsGenericParameters) continue;
+                // the same name is ignored. An abstract base is kept: the widgets built on it
+                // inherit its SetText, which is patched where it is declared.
+                if (t.ContainsGenericParameters) continue;
                 var f = t.GetField("Localization",
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (f == null || LocalizationType == null
@@ -122,7 +123,7 @@ namespace DorneTor
                 LocFieldByType[t] = f;
                 foreach (var m in AccessTools.GetDeclaredMethods(t))
                 {
-                    if (m.Name != "SetText") continue;
+                    if (m.Name != "SetText" || m.IsAbstract) continue;
                     var ps = m.GetParameters();
                     // The patch rewrites the first argument, so only overloads starting with a
                     // string qualify.

@@ -24,8 +24,8 @@ public class PKLocalizationAsset
     public string GetLocalizedText() => Localization.referenceEngDef;
 }
 
-// A UI widget that shows a localized text on its TextMeshPro label.
-public class LocalizedLabel : MonoBehaviour
+// The base of the UI widgets that show a localized text on their TextMeshPro label.
+public abstract class LocalizedWidget : MonoBehaviour
 {
     public PKLocalization Localization;
     public TMP_Text label;
@@ -33,3 +33,5 @@ public class LocalizedLabel : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetText(string value) => label.SetText(value);
 }
+
+public class LocalizedLabel : LocalizedWidget { }
