@@ -151,8 +151,11 @@ namespace DorneTor
             {
                 Dictionary<string, string[]> parsed = MiniJson.ParsePairMap(File.ReadAllText(displayJson, Encoding.UTF8));
                 // Lookups on display strings ignore case. The exact-match step then checks the
-                // stored source against the shown text, again ignoring case.
-                DisplayTranslations = new Dictionary<string, string[]>(parsed, StringComparer.OrdinalIgnoreCase);
+                // stored source against the shown text, again ignoring case. Keys that differ only
+                // by case share one entry, and the later one in the file is kept.
+                DisplayTranslations = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+                foreach (KeyValuePair<string, string[]> kv in parsed)
+                    DisplayTranslations[kv.Key] = kv.Value;
                 foreach (string[] p in parsed.Values)
                 {
                     Tuple<Regex, string> rule = BuildDisplayTemplateRule(p);

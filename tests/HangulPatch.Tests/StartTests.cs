@@ -52,6 +52,13 @@ public class StartTests
         Assert.Equal(new[] { "other.key\tOpen" }, File.ReadAllLines(Path.Combine(folder, "missing-keys.txt")));
     }
 
+    [Fact]
+    public void DisplayKeysThatDifferOnlyByCaseShareOneEntry()
+    {
+        string display = "{\"en:OK\": [\"OK\", \"확인\"], \"en:Ok\": [\"Ok\", \"확인\"]}";
+        Assert.Equal("확인\n", Start(Folder(("display-translations.json", display)), "show Ok\n").Out);
+    }
+
     [Theory]
     [InlineData(null, null, "한글 폰트 번들이 없습니다", "크레딧 이미지가 없습니다")]
     [InlineData("", "", "폰트 번들 안에 TMP 폰트 에셋이 없습니다", "크레딧 이미지를 읽지 못했습니다")]
