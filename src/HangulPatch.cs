@@ -50,7 +50,7 @@ namespace DorneTor
         // TMP_Text 에 실제로 표시되는 텍스트를 받는 목표
         internal static readonly List<MethodBase> DisplayTargets = new List<MethodBase>();
 
-        private const string NsPrefix = "PK";
+        private const string TypeNamePrefix = "PK";
 
         /// <summary>
         /// This must run before any patch is applied. The patches read the fields and target lists
@@ -91,7 +91,7 @@ namespace DorneTor
             {
                 string n = t.Name;
                 // Ordinal comparison keeps the name filter independent of the current culture.
-                if (!n.StartsWith(NsPrefix, StringComparison.Ordinal)) continue;
+                if (!n.StartsWith(TypeNamePrefix, StringComparison.Ordinal)) continue;
                 if (n.IndexOf("Localiz", StringComparison.Ordinal) < 0) continue;
 
                 foreach (var m in AccessTools.GetDeclaredMethods(t))
